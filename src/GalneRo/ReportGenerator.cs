@@ -96,7 +96,7 @@ namespace GalneRo
             {
                 foreach (Word.HeaderFooter footer in section.Footers)
                 {
-                    if (ProcessBookmarkInRange(footer, bookmarkName, value))
+                    if (ProcessBookmarkInRange(footer.Range, bookmarkName, value))
                     {
                         return true;
                     }
