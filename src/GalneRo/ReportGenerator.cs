@@ -222,6 +222,40 @@ namespace GalneRo
             });
         }
 
+        private bool ProcessRuleHierarchicalBookmarks(string ruleId)
+        {
+            string bookmarkStr = "RR_ID_" + ruleId;
+            string bookmarkEndStr = "RR_ID_" + ruleId + "_e";
+            if (!document.Bookmarks.Exists(bookmarkStr) || !document.Bookmarks.Exists(bookmarkEndStr))
+            {
+                return false;
+            }
+
+            Word.Range startMarkerRange = MarkerWithParagraph(document.Bookmarks[bookmarkStr].Range);
+            Word.Range endMarkerRange = MarkerWithParagraph(document.Bookmarks[bookmarkEndStr].Range);
+            if (map[ruleId]?.ToString() == "Retained")
+            {
+                // Keep the text between the markers, only the markers go
+                endMarkerRange.Text = "";
+                startMarkerRange.Text = "";
+            }
+            else
+            {
+                // Everything from the start marker through the end marker goes,
+                // rules nested inside with it
+                document.Range(startMarkerRange.Start, endMarkerRange.End).Text = "";
+            }
+
+            return true;
+        }
+
+        // A marker that stands alone in its paragraph goes with its paragraph mark
+        private static Word.Range MarkerWithParagraph(Word.Range marker)
+        {
+            Word.Range paragraph = marker.Paragraphs[1].Range;
+            return paragraph.Start == marker.Start && paragraph.End == marker.End + 1 ? paragraph : marker;
+        }
+
         public async Task<string> ReorderValuationMethods()
         {
             return await Task.Run(() =>
