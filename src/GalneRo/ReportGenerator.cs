@@ -276,6 +276,75 @@ namespace GalneRo
             });
         }
 
+        private string Reorder()
+        {
+            // The retained approaches in rank order, each with its section as it stands now
+            List<ValuationMethod> order = ValuationMethodOrder.Get(map)
+                .Where(method => document.Bookmarks.Exists(method.SectionBookmark))
+                .ToList();
+            if (order.Count == 0)
+            {
+                return "";
+            }
+
+            Dictionary<ValuationMethod, Word.Range> sections = order.ToDictionary(method => method,
+                method => document.Bookmarks[method.SectionBookmark].Range);
+            // The places those sections take, in document order; the k-th takes the k-th in rank
+            List<Word.Range> places = order.Select(method => sections[method]).OrderBy(range => range.Start).ToList();
+
+            ValuationMethod Holding(int position, bool isEnd) => order.FirstOrDefault(method => isEnd
+                ? sections[method].Start < position && position <= sections[method].End
+                : sections[method].Start <= position && position < sections[method].End);
+
+            // Word drops the bookmarks of the text it deletes: keep every bookmark
+            // in the sections to add it again at the same place in its section
+            List<SectionBookmark> sectionBookmarks = new List<SectionBookmark>();
+            foreach (Word.Bookmark bookmark in document.Bookmarks)
+            {
+                Word.Range range = bookmark.Range;
+                ValuationMethod startMethod = Holding(range.Start, false);
+                ValuationMethod endMethod = range.Start == range.End ? startMethod : Holding(range.End, true);
+                if (startMethod != null && endMethod != null)
+                {
+                    sectionBookmarks.Add(new SectionBookmark(bookmark.Name, startMethod, range.Start - sections[startMethod].Start,
+                        endMethod, range.End - sections[endMethod].Start));
+                }
+            }
+
+            // Copy the sections in rank order after the last of them, then each
+            // copy over the place it takes, last place first, and drop the copies
+            List<Word.Range> copies = new List<Word.Range>();
+            int copyStart = places.Last().End;
+            foreach (ValuationMethod method in order)
+            {
+                sections[method].Select();
+                application.Selection.Copy();
+                document.Range(copyStart, copyStart).Select();
+                application.Selection.Paste();
+                copies.Add(document.Range(copyStart, application.Selection.End));
+                copyStart = application.Selection.End;
+            }
+
+            for (int place = places.Count - 1; place >= 0; place--)
+            {
+                copies[place].Select();
+                application.Selection.Copy();
+                places[place].Select();
+                application.Selection.Paste();
+            }
+            document.Range(copies.First().Start, copies.Last().End).Text = "";
+
+            foreach (SectionBookmark sectionBookmark in sectionBookmarks)
+            {
+                Word.Range start = places[order.IndexOf(sectionBookmark.StartMethod)];
+                Word.Range end = places[order.IndexOf(sectionBookmark.EndMethod)];
+                document.Bookmarks.Add(sectionBookmark.Name, document.Range(start.Start + sectionBookmark.StartOffset,
+                    end.Start + sectionBookmark.EndOffset));
+            }
+
+            return string.Join(", ", order.Select(method => method.Name));
+        }
+
         public void MakeRemovalBookmarks(List<string> ruleIds, bool saveLogs = false)
         {
             OpenDocument();
