@@ -789,14 +789,14 @@ namespace GalneRo
 
                 Word.Table table = range.Tables[1];
 
-                List<TableData> tables = tableHash.tables ?? new List<TableData>();
+                List<TableData> tables = tableHash.Tables ?? new List<TableData>();
                 for (int tableCounter = 0; tableCounter < tables.Count; tableCounter++)
                 {
                     Word.Table selectedTable = tableCounter == 0 ? table :
                         await CloneTableTemplateBelow(table, tables[tableCounter - 1]);
 
                     TableData selectedTableProps = tables[tableCounter];
-                    List<RowData> rows = selectedTableProps.rows.Where(r => !r.Remove).ToList();
+                    List<RowData> rows = selectedTableProps.Rows.Where(r => !r.Remove).ToList();
 
                     // For later reference
                     int rowCount = rows.Where(r => r.RowTemplate >= 0).Select(r => r.RowTemplate).Max() + 1;
@@ -831,8 +831,8 @@ namespace GalneRo
 
                         Word.Row row = selectedTable.Rows[i < 0 ? 1 : i + 1];
                         Word.Range rowRange = row.Range;
-                        List<CellData> cells = rowGroup.Where(r => !r.Remove).First().cells;
-                        int columnCount = cells.Where(r => r.Column >= 0).Select(r => r.Column).Max() + 1;
+                        List<CellData> cells = rowGroup.Where(r => !r.Remove).First().Cells;
+                        int columnCount = cells.Where(r => r.ColumnIndex >= 0).Select(r => r.ColumnIndex).Max() + 1;
                         if (i < 0) columnCount = row.Range.Cells.Count;
                         TemplateData template = null;
                         while (row.Range.Cells.Count < columnCount)
@@ -855,14 +855,14 @@ namespace GalneRo
                         List<(string, int, int, int)> mergeCells = new List<(string, int, int, int)>();
                         foreach (CellData cellData in cells)
                         {
-                            if (cellData.Column < 0)
+                            if (cellData.ColumnIndex < 0)
                             {
                                 // Skip over cells that are in the header row
                                 // but the header from the data
                                 continue;
                             }
                             // Get cell
-                            Word.Cell cell = row.Range.Cells[cellData.Column + 1];
+                            Word.Cell cell = row.Range.Cells[cellData.ColumnIndex + 1];
                             SetRangeProperties(cell.Range,
                                 backgroundColor: cellData.Background == null
                                     ? (Word.WdColor?)null
@@ -882,15 +882,15 @@ namespace GalneRo
 
                             if (cellData.MergeHorizontal)
                             {
-                                mergeCells.Add((rowType, cellData.Column,
+                                mergeCells.Add((rowType, cellData.ColumnIndex,
                                     mergeEndingColumn, cellData.TemplateOrder));
                             }
 
                             mergeEndingColumn = cellData.MergeHorizontal
-                                ? mergeEndingColumn == -1 ? cellData.Column : mergeEndingColumn
+                                ? mergeEndingColumn == -1 ? cellData.ColumnIndex : mergeEndingColumn
                                 : -1;
 
-                            template.Apply(cell.Range, cell.RowIndex == 1);
+                            template?.Apply(cell.Range, cell.RowIndex == 1);
 
                             // Story having issues regarding repeated
                             // maneouvers like setting colour and row
@@ -906,7 +906,7 @@ namespace GalneRo
                                     }
                                     // Remove \r and \a
                                     cRange.MoveEnd(Word.WdUnits.wdCharacter, -2);
-                                    cRange.Text = cellData.Text;
+                                    cRange.Text = cellData.Data;
                                     break;
                                 }
                                 catch (Exception)
@@ -915,7 +915,7 @@ namespace GalneRo
                                     if (attempt == 1)
                                     {
                                         Console.WriteLine($"Word having issues setting the" +
-                                            $" text \"{cellData.Text}\" in {tableName} for " +
+                                            $" text \"{cellData.Data}\" in {tableName} for " +
                                             $"column {cell.ColumnIndex} row {cell.RowIndex}.");
                                     }
                                     Thread.Sleep(100);
@@ -956,6 +956,68 @@ namespace GalneRo
 
                 return true;
             });
+        }
+
+        private async Task<Word.Table> CloneTableTemplateBelow(Word.Table table, TableData previousTableData)
+        {
+            return await Task.Run(() =>
+            {
+                // The last table placed is the last of those below the template
+                // that each follow the one before after an empty paragraph
+                Word.Table last = table;
+                while (document.Range(last.Range.End, last.Range.End + 1).Text == "\r"
+                    && document.Range(last.Range.End + 1, last.Range.End + 1).Tables.Count > 0)
+                {
+                    last = document.Range(last.Range.End + 1, last.Range.End + 1).Tables[1];
+                }
+
+                int end = last.Range.End;
+                document.Range(end, end).InsertParagraphAfter();
+                table.Range.Select();
+                application.Selection.Copy();
+                document.Range(end + 1, end + 1).Select();
+                application.Selection.Paste();
+
+                Word.Table copy = document.Range(end + 1, end + 1).Tables[1];
+                foreach (Word.Cell cell in copy.Range.Cells)
+                {
+                    cell.Range.Text = "";
+                }
+
+                return copy;
+            });
+        }
+
+        private static void SetRangeProperties(Word.Range range, Word.WdColor? backgroundColor = null, string font = null,
+            float? size = null, Word.WdParagraphAlignment? align = null, bool? bold = null, bool? italic = null,
+            Word.WdUnderline? underline = null)
+        {
+            if (backgroundColor != null) range.Shading.BackgroundPatternColor = backgroundColor.Value;
+            if (font != null) range.Font.Name = font;
+            if (size != null) range.Font.Size = size.Value;
+            if (align != null) range.ParagraphFormat.Alignment = align.Value;
+            if (bold != null) range.Font.Bold = bold.Value ? 1 : 0;
+            if (italic != null) range.Font.Italic = italic.Value ? 1 : 0;
+            if (underline != null) range.Underline = underline.Value;
+        }
+
+        // "#RRGGBB" to Word's colour number
+        private static int MakeColor(string color)
+        {
+            Color parsed = ColorTranslator.FromHtml(color);
+            return parsed.R + parsed.G * 256 + parsed.B * 65536;
+        }
+
+        private static Word.WdParagraphAlignment? alignmentTable(string align)
+        {
+            switch (align)
+            {
+                case "left": return Word.WdParagraphAlignment.wdAlignParagraphLeft;
+                case "center": return Word.WdParagraphAlignment.wdAlignParagraphCenter;
+                case "right": return Word.WdParagraphAlignment.wdAlignParagraphRight;
+                case "justify": return Word.WdParagraphAlignment.wdAlignParagraphJustify;
+                default: return null;
+            }
         }
 
         private bool FormatListsInColumns(Word.Table table, string tableName, int[] columns)

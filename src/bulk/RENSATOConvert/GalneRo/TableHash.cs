@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
+using Word = Microsoft.Office.Interop.Word;
 
 namespace GalneRo
 {
@@ -30,11 +31,43 @@ namespace GalneRo
         public string Data { get; set; }
         public string Type { get; set; } = "text";
         public JObject Scale { get; set; } = null;
+        public string Background { get; set; }
+        public string Font { get; set; }
+        public float? Size { get; set; }
+        public string Align { get; set; }
+        public bool? Bold { get; set; }
+        public bool? Italic { get; set; }
+        public string Underline { get; set; }
+        public bool MergeHorizontal { get; set; }
+        public int TemplateOrder { get; set; }
     }
     internal class TemplateData
     {
+        private readonly string text;
+
+        public TemplateData()
+        {
+        }
+
+        // A cell's text, without its end-of-cell mark, for the cells made after it
+        public TemplateData(string cellText)
+        {
+            text = cellText.TrimEnd('\r', '\a');
+        }
+
         public int NoOfTemplateHeaderRows { get; set; }
         public int NoOfTemplateDataRows { get; set; }
         public int NoOfTemplateFooterRows { get; set; }
+
+        // The text a cell takes: the template's, but in the header row a cell keeps its own
+        public string Apply(string cellText, bool header)
+        {
+            return header ? cellText : text;
+        }
+
+        public void Apply(Word.Range range, bool header)
+        {
+            range.Text = Apply(range.Text, header);
+        }
     }
 }
