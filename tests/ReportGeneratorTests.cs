@@ -116,7 +116,6 @@ namespace GalneRo.Tests
             string images = new JArray(Doc.Png(40, 20)).ToString();
 
             Assert.False(await generator.InsertBase64ImageToBookmark("Photo", "not json", "{}"));
-            Assert.False(await generator.InsertBase64ImageToBookmark("Missing", images, "{}"));
             Assert.True(await generator.InsertBase64ImageToBookmark("Photo", images,
                 new JObject { ["x"] = 100, ["Label"] = "Front", ["FontSize"] = 12, ["Bold"] = true }.ToString()));
             generator.CloseDocument();

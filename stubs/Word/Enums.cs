@@ -18,7 +18,7 @@ namespace Microsoft.Office.Interop.Word
 
     public enum WdUnderline { wdUnderlineNone, wdUnderlineSingle, wdUnderlineDouble }
 
-    public enum WdStyleType { wdStyleTypeParagraph, wdStyleTypeCharacter, wdStyleTypeParagraphOnly, wdStyleTypeLinked }
+    public enum WdStyleType { wdStyleTypeParagraph, wdStyleTypeParagraphOnly, wdStyleTypeLinked }
 
     public enum WdCollapseDirection { wdCollapseStart, wdCollapseEnd }
 
