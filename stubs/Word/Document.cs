@@ -176,8 +176,7 @@ namespace Microsoft.Office.Interop.Word
             this.owner = owner;
         }
 
-        private IEnumerable<Span> List => owner.Story.Spans
-            .Where(span => span.Kind == "Bookmark" && span.Start >= owner.Start && span.End <= owner.End);
+        private IEnumerable<Span> List => owner.Inside("Bookmark");
 
         public bool ShowHidden
         {
@@ -230,9 +229,8 @@ namespace Microsoft.Office.Interop.Word
             this.owner = owner;
         }
 
-        public FormField this[object Index] => new FormField(owner.Story, owner.Story.Spans.FirstOrDefault(span =>
-                span.Kind == "FormField" && span.Name == (string)Index && span.Start >= owner.Start && span.End <= owner.End)
-            ?? throw new COMException("The requested member of the collection does not exist."));
+        public FormField this[object Index] => new FormField(owner.Story,
+            owner.Inside("FormField").FirstOrDefault(span => span.Name == (string)Index) ?? throw new COMException("The requested member of the collection does not exist."));
 
         /// <summary>Puts an empty form field, with a bookmark of its name, over the range.</summary>
         public FormField Add(Range Range, WdFieldType Type)

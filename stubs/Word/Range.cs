@@ -104,6 +104,10 @@ namespace Microsoft.Office.Interop.Word
 
         internal void Format(string name, object value) => Story.Format(Start, End, name, value);
 
+        // The story's spans of the kind that lie inside the range
+        internal IEnumerable<Span> Inside(string kind) =>
+            Story.Spans.Where(span => span.Kind == kind && span.Start >= Start && span.End <= End);
+
         // The range grows over what is inserted at either of its ends
         private void Insert(int at, string text)
         {
