@@ -53,6 +53,26 @@ namespace GalneRo.Tests
             Assert.Equal("wdAlignParagraphCenter", (string)formats.First(span => (string)span["Name"] == "Alignment")["Value"]);
             Assert.Equal("1", (string)formats.First(span => (string)span["Name"] == "Bold")["Value"]);
             Assert.Equal("Item\r\a", Doc.Under(saved, "Format", "Bold")[0]);
+
+            // Rows that share a template each get a copy of its row; a template no row uses keeps its row;
+            // a run of cells marked to merge becomes one cell
+            JObject merged = Cell(1, "all");
+            merged["MergeHorizontal"] = true;
+            JObject total = Cell(0, "Total");
+            total["MergeHorizontal"] = true;
+            tables = new JObject
+            {
+                ["Tables"] = new JArray(
+                    new JObject { ["Rows"] = new JArray(Row(0, Cell(0, "Apples"), Cell(1, "3")), Row(0, Cell(0, "Pears"), Cell(1, "4")),
+                        Row(1, total, merged, Cell(2, "7"))) },
+                    new JObject { ["Rows"] = new JArray(Row(1, Cell(0, "Plums"), Cell(1, "5"))) }),
+            };
+            generator = Open();
+            Assert.True(await generator.PopulateTable("Costs", tables.ToString()));
+            generator.CloseDocument();
+
+            Assert.Equal("Costs\rApples\r\a3\r\a\aPears\r\a4\r\a\aTotal\rall\r\a7\r\a\a\r\a\r\a\a" +
+                "\r\r\a\r\a\aPlums\r\a5\r\a\a\r\a\r\a\a\r\a\r\a\aEnd\r", (string)Doc.Read(Target)["Body"]["Text"]);
         }
 
         [Fact]

@@ -796,12 +796,16 @@ namespace GalneRo
                         await CloneTableTemplateBelow(table, tables[tableCounter - 1]);
 
                     TableData selectedTableProps = tables[tableCounter];
-                    List<RowData> rows = selectedTableProps.Rows.Where(r => !r.Remove).ToList();
+                    List<RowData> rows = selectedTableProps.Rows.Where(r => !r.Remove && r.RowTemplate >= 0).OrderBy(r => r.RowTemplate).ToList();
 
                     // For later reference
-                    int rowCount = rows.Where(r => r.RowTemplate >= 0).Select(r => r.RowTemplate).Max() + 1;
-                    for (int i = 0; i < rowCount; i++)
+                    int rowCount = rows.Count;
+                    // Rows copied from a template row so far, for the further data rows of its group
+                    int copies = 0;
+                    for (int k = 0; k < rowCount; k++)
                     {
+                        // The data row's table row (less one): its template's, below the copies made so far
+                        int i = rows[k].RowTemplate + copies;
                         // Check if we need to add more rows to the table
                         Word.Range cloneRange =
                             selectedTable.Range.Rows[i < 0 ? 1 : i + 1].Range;
@@ -814,10 +818,12 @@ namespace GalneRo
                             cloneRange2 = selectedTable.Range.Rows.Add().Range;
                         }
 
-                        List<RowData> rowGroup = rows.Where(r => !r.Remove && r.RowTemplate == i).ToList();
+                        // This data row and the rest of its template's group
+                        List<RowData> rowGroup = rows.Skip(k).TakeWhile(r => r.RowTemplate == rows[k].RowTemplate).ToList();
                         // Copy if new row is needed
                         if (rowGroup.Count != 1)
                         {
+                            copies++;
                             // Copy the current first row if new row is needed
                             cloneRange.Select();
                             // Copy and paste
@@ -924,27 +930,28 @@ namespace GalneRo
                         }
 
                         mergeCells.Add((rowType, -1, mergeEndingColumn, -1));
+                        // From the right, so that a merge moves no cell still to be merged: each entry is a
+                        // marked cell and the first column of its run, the run's last cell merging the whole run
                         mergeCells.Sort((a, b) =>
-                            a.Item2 - b.Item2);
-                        int temp = 0;
-                        foreach ((string temp2, int startingColumn2, int endingColumn2, int templateOrder) in
+                            b.Item2 - a.Item2);
+                        int temp = -1;
+                        foreach ((string temp2, int endingColumn2, int startingColumn2, int templateOrder) in
                             mergeCells)
                         {
-                            if (endingColumn2 >= startingColumn2) continue;
+                            if (startingColumn2 == temp) continue;
                             if (startingColumn2 >= 0 && endingColumn2 >= startingColumn2 + 1)
                             {
                                 Word.Cell startingCell =
-                                    selectedTable.Range.Rows[temp + 1].Cells[startingColumn2 + 1];
+                                    row.Range.Cells[startingColumn2 + 1];
                                 for (int j = startingColumn2 + 1; j <= endingColumn2; j++)
                                 {
                                     Word.Cell secondCell =
-                                        selectedTable.Range.Rows[temp + 1].Cells[startingColumn2 + 2];
+                                        row.Range.Cells[startingColumn2 + 2];
                                     startingCell.Merge(secondCell);
                                 }
                             }
 
-                            temp = row.Range.Cells.Count - 1;
-                            break;
+                            temp = startingColumn2;
                         }
                     }
                 }

@@ -46,8 +46,10 @@ namespace Microsoft.Office.Interop.Word
 
         public void Copy() => Story.Document.Application.Clipboard = Story.Copy(Start, End);
 
+        /// <summary>Rows pasted over selected rows go in above them, as Word's Paste Rows.</summary>
         public void Paste()
         {
+            if (Story.Document.Application.Clipboard.Text.EndsWith("\a\a") && Text.EndsWith("\a\a")) End = Start;
             Start += Story.Paste(Start, End, Story.Document.Application.Clipboard);
             End = Start;
         }
