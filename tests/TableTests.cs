@@ -81,7 +81,8 @@ namespace GalneRo.Tests
             JObject tables = new JObject
             {
                 ["Tables"] = new JArray(new JObject { ["Rows"] = new JArray(
-                    Row(0, Cell(0, "Notes"), Cell(1, "- Roof\n- Walls\n1. First\n2. Second"))) }),
+                    Row(0, Cell(0, "Notes"), Cell(1, "- Roof\n- Walls\n1. First\n2. Second"))) },
+                    new JObject { ["Rows"] = new JArray(Row(0, Cell(0, "More"), Cell(1, "- Gate"))) }),
             };
             ReportGenerator generator = Open();
 
@@ -90,9 +91,10 @@ namespace GalneRo.Tests
 
             JToken saved = Doc.Read(Target)["Body"];
             Assert.StartsWith("Costs\rNotes\r\aRoof\rWalls\rFirst\rSecond\r\a\a", (string)saved["Text"]);
-            Assert.Equal(new[] { "wdListNumberStyleArabic %1.", "wdListNumberStyleBullet \uF09F" }, saved["Spans"]
+            Assert.Contains("\rMore\r\aGate\r\a\a", (string)saved["Text"]);
+            Assert.Equal(new[] { "wdListNumberStyleArabic %1.", "wdListNumberStyleBullet \uF09F", "wdListNumberStyleBullet \uF09F" }, saved["Spans"]
                 .Where(span => (string)span["Name"] == "List").Select(span => (string)span["Value"]));
-            Assert.Equal(new[] { "First\rSecond\r\a", "Roof\rWalls" }, Doc.Under(saved, "Format", "List"));
+            Assert.Equal(new[] { "First\rSecond\r\a", "Roof\rWalls", "Gate\r\a" }, Doc.Under(saved, "Format", "List"));
         }
 
         private static string Runs(params string[] texts) => string.Join("; ", TableColumnLists.FindRuns(texts)

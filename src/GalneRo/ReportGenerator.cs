@@ -790,10 +790,12 @@ namespace GalneRo
                 Word.Table table = range.Tables[1];
 
                 List<TableData> tables = tableHash.Tables ?? new List<TableData>();
+                List<Word.Table> filledTables = new List<Word.Table>();
                 for (int tableCounter = 0; tableCounter < tables.Count; tableCounter++)
                 {
                     Word.Table selectedTable = tableCounter == 0 ? table :
                         await CloneTableTemplateBelow(table, tables[tableCounter - 1]);
+                    filledTables.Add(selectedTable);
 
                     TableData selectedTableProps = tables[tableCounter];
                     List<RowData> rows = selectedTableProps.Rows.Where(r => !r.Remove && r.RowTemplate >= 0).OrderBy(r => r.RowTemplate).ToList();
@@ -958,7 +960,8 @@ namespace GalneRo
 
                 if (fixLists)
                 {
-                    return FormatListsInColumns(table, tableName, columns);
+                    return filledTables.Aggregate(true, (listsFixed, filledTable) =>
+                        FormatListsInColumns(filledTable, tableName, columns) && listsFixed);
                 }
 
                 return true;
