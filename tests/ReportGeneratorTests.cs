@@ -142,7 +142,7 @@ namespace GalneRo.Tests
             };
 
             Assert.True(await generator.InsertBase64ImageToBookmark("Single", "[]",
-                new JObject { ["Annexures"] = 1, ["AnnexureList"] = new JArray(one) }.ToString()));
+                new JObject { ["Annexures"] = 1, ["AnnexureList"] = new JArray(one), ["Width"] = 40, ["Height"] = 30 }.ToString()));
             Assert.True(await generator.InsertBase64ImageToBookmark("Several", "[]",
                 new JObject { ["Annexures"] = 1, ["AnnexureList"] = new JArray(several) }.ToString()));
             generator.CloseDocument();
@@ -153,7 +153,8 @@ namespace GalneRo.Tests
             Assert.Contains("\r\a\u0001\r\a\a", text);
             Assert.Contains("Annexure B\r\u0001\rSite\r\a\u0001\rSite\r\a\a\r\a\r\a\a\rBoth sides", text);
             Assert.Equal(new[] { "Annexure A", "Annexure B" }, Doc.Under(saved["Body"], "Format", "Style"));
-            Assert.Equal(3, saved["Body"]["Spans"].Count(span => (string)span["Kind"] == "Picture"));
+            Assert.Equal(new[] { "40x30", "8x8", "8x8" }, saved["Body"]["Spans"]
+                .Where(span => (string)span["Kind"] == "Picture").Select(span => (string)span["Value"]));
         }
     }
 }

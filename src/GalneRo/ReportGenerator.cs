@@ -626,10 +626,10 @@ namespace GalneRo
                         string base64 = images[0].ToString();
                         Word.Cell container = range.Tables[1].Cell(1, 2);
 
-                        // Create an empty JObject for properties
-                        JObject emptyProperties = new JObject();
+                        // Properties for the target size
+                        JObject targetProperties = new JObject { ["Width"] = targetWidth, ["Height"] = targetHeight };
 
-                        result &= InsertImageToContainer(container, base64, "", emptyProperties).Result;
+                        result &= InsertImageToContainer(container, base64, "", targetProperties).Result;
                         range.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
                     }
                     else
