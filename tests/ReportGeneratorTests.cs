@@ -78,6 +78,7 @@ namespace GalneRo.Tests
             ReportGenerator generator = Open(new JObject { ["Notes"] = html }, template);
             string htmlPath = Path.Combine(folder, "html", "notes.html");
 
+            Assert.False(await generator.ProcessBase64Bookmark(folder, "Notes"));
             Assert.True(await generator.ProcessBase64Bookmark(htmlPath, "Notes"));
             Assert.True(await generator.InsertHtmlFileAtBookmark(htmlPath, "Notes"));
             Assert.True(await generator.DeleteHtmlFile(htmlPath));

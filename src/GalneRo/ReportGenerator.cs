@@ -153,8 +153,7 @@ namespace GalneRo
 
                 byte[] data = Convert.FromBase64String(base64EncodedHtml);
                 string decodedHtml = Encoding.UTF8.GetString(data);
-                await WriteToHtmlFile(htmlFilePath, decodedHtml);
-                return true;
+                return await WriteToHtmlFile(htmlFilePath, decodedHtml);
             });
         }
 
