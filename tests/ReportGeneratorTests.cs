@@ -139,7 +139,7 @@ namespace GalneRo.Tests
             JObject several = new JObject
             {
                 ["imageLabel"] = "Annexure B", ["images"] = new JArray(Doc.Png(8, 8), Doc.Png(8, 8)),
-                ["imageProps"] = new JArray(), ["label"] = "Site", ["description"] = "Both sides",
+                ["label"] = "Site", ["description"] = "Both sides",
             };
 
             Assert.True(await generator.InsertBase64ImageToBookmark("Single", "[]",

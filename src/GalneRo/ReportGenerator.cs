@@ -649,7 +649,7 @@ namespace GalneRo
                             string base64 = images[i].ToString();
 
                             // Get this image's properties
-                            JObject imageProperties = (i < imageProps.Count) ?
+                            JObject imageProperties = (i < imageProps?.Count) ?
                                 (JObject)imageProps[i] : new JObject();
 
                             result &= InsertImageToContainer(container, base64,
