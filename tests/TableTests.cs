@@ -54,8 +54,8 @@ namespace GalneRo.Tests
             Assert.Equal("1", (string)formats.First(span => (string)span["Name"] == "Bold")["Value"]);
             Assert.Equal("Item\r\a", Doc.Under(saved, "Format", "Bold")[0]);
 
-            // Rows that share a template each get a copy of its row; a template no row uses keeps its row;
-            // a run of cells marked to merge becomes one cell
+            // Rows that share a template each get a copy of its row, which a further table leaves out;
+            // a template no row uses keeps its row; a run of cells marked to merge becomes one cell
             JObject merged = Cell(1, "all");
             merged["MergeHorizontal"] = true;
             JObject total = Cell(0, "Total");
@@ -72,7 +72,7 @@ namespace GalneRo.Tests
             generator.CloseDocument();
 
             Assert.Equal("Costs\rApples\r\a3\r\a\aPears\r\a4\r\a\aTotal\rall\r\a7\r\a\a\r\a\r\a\a" +
-                "\r\r\a\r\a\aPlums\r\a5\r\a\a\r\a\r\a\a\r\a\r\a\aEnd\r", (string)Doc.Read(Target)["Body"]["Text"]);
+                "\r\r\a\r\a\aPlums\r\a5\r\a\a\r\a\r\a\aEnd\r", (string)Doc.Read(Target)["Body"]["Text"]);
         }
 
         [Fact]

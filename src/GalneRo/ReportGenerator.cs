@@ -982,12 +982,18 @@ namespace GalneRo
 
                 int end = last.Range.End;
                 document.Range(end, end).InsertParagraphAfter();
-                table.Range.Select();
+                last.Range.Select();
                 application.Selection.Copy();
                 document.Range(end + 1, end + 1).Select();
                 application.Selection.Paste();
 
+                // A copy of it, less the rows that its data rows took below their template's row
                 Word.Table copy = document.Range(end + 1, end + 1).Tables[1];
+                List<RowData> rows = previousTableData.Rows.Where(r => !r.Remove && r.RowTemplate >= 0).OrderBy(r => r.RowTemplate).ToList();
+                foreach (RowData row in rows.Where((r, k) => k > 0 && r.RowTemplate == rows[k - 1].RowTemplate))
+                {
+                    copy.Rows[row.RowTemplate + 2].Delete();
+                }
                 foreach (Word.Cell cell in copy.Range.Cells)
                 {
                     cell.Range.Text = "";

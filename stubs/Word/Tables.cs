@@ -120,6 +120,12 @@ namespace Microsoft.Office.Interop.Word
         }
 
         public Cells Cells => Range.Cells;
+
+        public void Delete()
+        {
+            Range range = Range;
+            table.Story.Replace(range.Start, range.End, "");
+        }
     }
 
     public class Cells : IEnumerable<Cell>
