@@ -46,11 +46,13 @@ namespace Microsoft.Office.Interop.Word
 
         public void Copy() => Story.Document.Application.Clipboard = Story.Copy(Start, End);
 
-        /// <summary>Rows pasted over selected rows go in above them, as Word's Paste Rows.</summary>
+        /// <summary>Rows (not a whole table) pasted over rows of a table go in above them, as Word's Paste Rows.</summary>
         public void Paste()
         {
-            if (Story.Document.Application.Clipboard.Text.EndsWith("\a\a") && Text.EndsWith("\a\a")) End = Start;
-            Start += Story.Paste(Start, End, Story.Document.Application.Clipboard);
+            Story clip = Story.Document.Application.Clipboard;
+            if (clip.Text.EndsWith("\a\a") && clip.Spans.All(span => span.Kind != "Table")
+                && Story.Spans.Any(span => span.Kind == "Table" && span.Start <= Start && End <= span.End)) End = Start;
+            Start += Story.Paste(Start, End, clip);
             End = Start;
         }
     }
