@@ -797,7 +797,7 @@ namespace GalneRo
                     filledTables.Add(selectedTable);
 
                     TableData selectedTableProps = tables[tableCounter];
-                    List<RowData> rows = selectedTableProps.Rows.Where(r => !r.Remove && r.RowTemplate >= 0).OrderBy(r => r.RowTemplate).ToList();
+                    List<RowData> rows = selectedTableProps.RowsByTemplate();
 
                     // For later reference
                     int rowCount = rows.Count;
@@ -989,7 +989,7 @@ namespace GalneRo
 
                 // A copy of it, less the rows that its data rows took below their template's row
                 Word.Table copy = document.Range(end + 1, end + 1).Tables[1];
-                List<RowData> rows = previousTableData.Rows.Where(r => !r.Remove && r.RowTemplate >= 0).OrderBy(r => r.RowTemplate).ToList();
+                List<RowData> rows = previousTableData.RowsByTemplate();
                 foreach (RowData row in rows.Where((r, k) => k > 0 && r.RowTemplate == rows[k - 1].RowTemplate))
                 {
                     copy.Rows[row.RowTemplate + 2].Delete();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Word = Microsoft.Office.Interop.Word;
 
@@ -15,6 +16,9 @@ namespace GalneRo
     internal class TableData
     {
         public List<RowData> Rows { get; set; }
+
+        // The rows that fill the table, in the order of their template rows
+        public List<RowData> RowsByTemplate() => Rows.Where(r => !r.Remove && r.RowTemplate >= 0).OrderBy(r => r.RowTemplate).ToList();
     }
 
     internal class RowData
