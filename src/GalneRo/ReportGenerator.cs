@@ -108,10 +108,9 @@ namespace GalneRo
 
         public void CloseDocument(bool saveAsDoc = false)
         {
-            string extension = saveAsDoc ? ".doc" : ".docx";
             Word.WdSaveFormat format = saveAsDoc ? Word.WdSaveFormat.wdFormatDocument : Word.WdSaveFormat.wdFormatXMLDocument;
             application.ActiveWindow.View.Type = Word.WdViewType.wdPrintView;
-            SetAuthor(((object)map["AuthorName"])?.ToString());
+            SetAuthor(map["AuthorName"]?.ToString());
             document.SaveAs2(targetPath, format);
             document.Close(Word.WdSaveOptions.wdDoNotSaveChanges, Word.WdOriginalFormat.wdWordDocument, false);
         }
@@ -476,18 +475,16 @@ namespace GalneRo
 
                     try
                     {
-                        Word.Range imageRange = range;
-
                         // Insert the new image
-                        Word.InlineShape inlineShape = imageRange.InlineShapes.AddPicture(tempFile);
+                        Word.InlineShape inlineShape = range.InlineShapes.AddPicture(tempFile);
                         inlineShape.Range.ParagraphFormat.Alignment = Word.WdParagraphAlignment.wdAlignParagraphCenter;
 
                         string label = properties["Label"]?.ToString();
                         if (!string.IsNullOrWhiteSpace(label))
                         {
-                            imageRange.InsertAfter("\n" + label);
-                            int labelStart = imageRange.End - (label.Length + 1);
-                            Word.Range labelRange = document.Range(labelStart, imageRange.End);
+                            range.InsertAfter("\n" + label);
+                            int labelStart = range.End - (label.Length + 1);
+                            Word.Range labelRange = document.Range(labelStart, range.End);
                             labelRange.Font.Size = fontSize;
                             labelRange.ParagraphFormat.Alignment = Word.WdParagraphAlignment.wdAlignParagraphCenter;
                             labelRange.Font.Bold = bold ? 1 : 0;
@@ -516,13 +513,13 @@ namespace GalneRo
             if (width != -1 && height == -1)
             {
                 // Scale height proportionally based on width
-                double scale = (double)image.Height / (double)image.Width;
+                double scale = (double)image.Height / image.Width;
                 height = (int)(width * scale);
             }
             else if (height != -1 && width == -1)
             {
                 // Scale width proportionally based on height
-                double scale = (double)image.Width / (double)image.Height;
+                double scale = (double)image.Width / image.Height;
                 width = (int)(height * scale);
             }
             Rectangle rect = new Rectangle(0, 0, width, height);
@@ -768,7 +765,7 @@ namespace GalneRo
                     if (listColumns != null)
                     {
                         fixLists = true;
-                        columns = Newtonsoft.Json.JsonConvert.DeserializeObject<int[]>(listColumns);
+                        columns = JsonConvert.DeserializeObject<int[]>(listColumns);
                     }
                 }
                 catch (Exception) { }
@@ -837,7 +834,6 @@ namespace GalneRo
                         string rowType = i < 0 ? "_header" : rowGroup[0].Type;
 
                         Word.Row row = selectedTable.Rows[i < 0 ? 1 : i + 1];
-                        Word.Range rowRange = row.Range;
                         List<CellData> cells = rowGroup.Where(r => !r.Remove).First().Cells;
                         int columnCount = cells.Where(r => r.ColumnIndex >= 0).Select(r => r.ColumnIndex).Max() + 1;
                         if (i < 0) columnCount = row.Range.Cells.Count;
