@@ -347,7 +347,7 @@ namespace GalneRo
         {
             OpenDocument();
             List<string> failedIds = new List<string>();
-            List<string> successfulIDs = new List<string>();
+            List<string> successfulIds = new List<string>();
             foreach (string ruleId in ruleIds)
             {
                 string markerStr = "RR_ID=" + ruleId;
@@ -378,7 +378,7 @@ namespace GalneRo
                 document.Bookmarks.Add(bookmarkStr, startMarkerRange);
                 document.Bookmarks.Add(bookmarkEndStr, endMarkerRange);
                 Console.WriteLine("Bookmark pair created for " + ruleId + ".");
-                successfulIDs.Add(ruleId);
+                successfulIds.Add(ruleId);
             }
             document.SaveAs2(targetPath, Word.WdSaveFormat.wdFormatXMLTemplate);
             document.Close(Word.WdSaveOptions.wdDoNotSaveChanges, Word.WdOriginalFormat.wdWordDocument, false);
@@ -393,16 +393,16 @@ namespace GalneRo
                         foreach (string failedId in failedIds) stream.WriteLine(failedId);
                     }
 
-                    if (successfulIDs.Count > 0 && failedIds.Count > 0)
+                    if (successfulIds.Count > 0 && failedIds.Count > 0)
                     {
                         stream.WriteLine();
                         stream.WriteLine();
                     }
 
-                    if (successfulIDs.Count > 0)
+                    if (successfulIds.Count > 0)
                     {
                         stream.WriteLine("Successful IDs:");
-                        foreach (string successfulId in successfulIDs) stream.WriteLine(successfulId);
+                        foreach (string successfulId in successfulIds) stream.WriteLine(successfulId);
                     }
                 }
             }
@@ -688,7 +688,7 @@ namespace GalneRo
         {
             return await Task.Run(() =>
             {
-                bool result = false;
+                bool failed = false;
                 try
                 {
                     // Get properties with defaults
@@ -727,7 +727,7 @@ namespace GalneRo
                         }
                         catch (COMException e)
                         {
-                            result = true;
+                            failed = true;
                             Console.WriteLine("COM Exception: " + e.Message);
                         }
                         finally
@@ -735,7 +735,7 @@ namespace GalneRo
                             File.Delete(tempFile);
                         }
                     }
-                    return result == false;
+                    return !failed;
                 }
                 catch (Exception e)
                 {
@@ -807,13 +807,13 @@ namespace GalneRo
                         // Check if we need to add more rows to the table
                         Word.Range cloneRange =
                             selectedTable.Range.Rows[i < 0 ? 1 : i + 1].Range;
-                        Word.Range cloneRange2 =
+                        Word.Range nextRowRange =
                             selectedTable.Range.Rows[i + 2 <= selectedTable.Range.Rows.Count ? i + 2 : i + 1].Range;
 
                         // Add missing rows one at a time
-                        while (cloneRange2.Start == cloneRange.Start)
+                        while (nextRowRange.Start == cloneRange.Start)
                         {
-                            cloneRange2 = selectedTable.Range.Rows.Add().Range;
+                            nextRowRange = selectedTable.Range.Rows.Add().Range;
                         }
 
                         // This data row and the rest of its template's group
@@ -826,9 +826,9 @@ namespace GalneRo
                             cloneRange.Select();
                             // Copy and paste
                             selectedTable.Application.Selection.Copy();
-                            cloneRange2.Select();
+                            nextRowRange.Select();
                             selectedTable.Application.Selection.Paste();
-                            SetRangeProperties(cloneRange2, backgroundColor: Word.WdColor.wdColorWhite);
+                            SetRangeProperties(nextRowRange, backgroundColor: Word.WdColor.wdColorWhite);
                         }
                         // We're allowed to just change the text of the template row
                         string rowType = i < 0 ? "_header" : rowGroup[0].Type;
@@ -854,7 +854,7 @@ namespace GalneRo
                             }
                         }
 
-                        int mergeEndingColumn = -1;
+                        int mergeStartingColumn = -1;
                         List<(string, int, int, int)> mergeCells = new List<(string, int, int, int)>();
                         foreach (CellData cellData in cells)
                         {
@@ -872,7 +872,7 @@ namespace GalneRo
                                     : (Word.WdColor)MakeColor(cellData.Background),
                                 font: cellData.Font,
                                 size: cellData.Size,
-                                align: alignmentTable(cellData.Align),
+                                align: MakeAlignment(cellData.Align),
                                 bold: cellData.Bold ?? false,
                                 italic: cellData.Italic ?? false,
                                 underline: cellData.Underline == "none"
@@ -886,11 +886,11 @@ namespace GalneRo
                             if (cellData.MergeHorizontal)
                             {
                                 mergeCells.Add((rowType, cellData.ColumnIndex,
-                                    mergeEndingColumn, cellData.TemplateOrder));
+                                    mergeStartingColumn, cellData.TemplateOrder));
                             }
 
-                            mergeEndingColumn = cellData.MergeHorizontal
-                                ? mergeEndingColumn == -1 ? cellData.ColumnIndex : mergeEndingColumn
+                            mergeStartingColumn = cellData.MergeHorizontal
+                                ? mergeStartingColumn == -1 ? cellData.ColumnIndex : mergeStartingColumn
                                 : -1;
 
                             template?.Apply(cell.Range, cell.RowIndex == 1);
@@ -926,29 +926,29 @@ namespace GalneRo
                             }
                         }
 
-                        mergeCells.Add((rowType, -1, mergeEndingColumn, -1));
+                        mergeCells.Add((rowType, -1, mergeStartingColumn, -1));
                         // From the right, so that a merge moves no cell still to be merged: each entry is a
                         // marked cell and the first column of its run, the run's last cell merging the whole run
                         mergeCells.Sort((a, b) =>
                             b.Item2 - a.Item2);
-                        int temp = -1;
-                        foreach ((string temp2, int endingColumn2, int startingColumn2, int templateOrder) in
+                        int mergedStartingColumn = -1;
+                        foreach ((string mergeRowType, int endingColumn, int startingColumn, int templateOrder) in
                             mergeCells)
                         {
-                            if (startingColumn2 == temp) continue;
-                            if (startingColumn2 >= 0 && endingColumn2 >= startingColumn2 + 1)
+                            if (startingColumn == mergedStartingColumn) continue;
+                            if (startingColumn >= 0 && endingColumn >= startingColumn + 1)
                             {
                                 Word.Cell startingCell =
-                                    row.Range.Cells[startingColumn2 + 1];
-                                for (int j = startingColumn2 + 1; j <= endingColumn2; j++)
+                                    row.Range.Cells[startingColumn + 1];
+                                for (int j = startingColumn + 1; j <= endingColumn; j++)
                                 {
                                     Word.Cell secondCell =
-                                        row.Range.Cells[startingColumn2 + 2];
+                                        row.Range.Cells[startingColumn + 2];
                                     startingCell.Merge(secondCell);
                                 }
                             }
 
-                            temp = startingColumn2;
+                            mergedStartingColumn = startingColumn;
                         }
                     }
                 }
@@ -1019,7 +1019,7 @@ namespace GalneRo
             return parsed.R + parsed.G * 256 + parsed.B * 65536;
         }
 
-        private static Word.WdParagraphAlignment? alignmentTable(string align)
+        private static Word.WdParagraphAlignment? MakeAlignment(string align)
         {
             switch (align)
             {

@@ -66,7 +66,7 @@ namespace GalneRo
             if (char.IsDigit(token[0]))
             {
                 counter = ListCounter.Number;
-                value = int.TryParse(token, out var number0) ? number0 : 0;
+                value = int.TryParse(token, out var parsed) ? parsed : 0;
             }
             else if (char.IsLower(token[0]))
             {
