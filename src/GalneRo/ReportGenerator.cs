@@ -896,8 +896,8 @@ namespace GalneRo
                             template?.Apply(cell.Range, cell.RowIndex == 1);
 
                             // Story having issues regarding repeated
-                            // maneouvers like setting colour and row
-                            // merging, so we give a second chamce
+                            // manoeuvres like setting colour and row
+                            // merging, so we give a second chance
                             for (int attempt = 0; attempt < 2; attempt++)
                             {
                                 try
